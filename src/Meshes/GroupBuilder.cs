@@ -70,7 +70,7 @@ internal static class GroupBuilder
         member.SetForced(false);
         var verdict = PieceInspector.Inspect(member);
         // A member stays only if it still combines and still belongs to this cell and level.
-        if (verdict == Verdict.Build && member.Key.Equals(group.Key)) return true;
+        if (verdict == Verdict.Combine && member.Key.Equals(group.Key)) return true;
         group.Drop(member);
         PieceRegistry.Place(member, verdict, now);
         return false;

@@ -20,7 +20,7 @@ internal static class CombinedMeshesStart
         catch (System.Exception e)
         {
             // The failure is only logged, and the game runs with its own per-piece drawing.
-            Log.LogWarning("Combined building meshes could not start: " + e.Message);
+            HighSeatPlus.Log.LogWarning("Combined building meshes could not start: " + e.Message);
         }
     }
 }
