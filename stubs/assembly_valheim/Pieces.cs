@@ -89,6 +89,18 @@ public class WearNTear : MonoBehaviour
         if (s_rayMask == 0) s_rayMask = LayerMask.GetMask("piece", "Default", "static_solid", "Default_small", "terrain");
         m_nview = GetComponent<ZNetView>();
         m_support = GetMaxSupport();
+        // Each solid collider and its box, as half extents in world space.
+        m_colliders = new List<Collider>();
+        m_bounds = new List<BoundData>();
+        foreach (Collider collider in GetComponentsInChildren<Collider>(true))
+        {
+            if (collider.isTrigger) continue;
+            m_colliders.Add(collider);
+            Transform t = collider.transform;
+            m_bounds.Add(collider is BoxCollider box
+                ? new BoundData { m_pos = t.TransformPoint(box.center), m_rot = t.rotation, m_size = Vector3.Scale(box.size, t.lossyScale) * 0.5f }
+                : new BoundData { m_pos = collider.bounds.center, m_rot = Quaternion.identity, m_size = collider.bounds.extents });
+        }
         m_myIndex = s_allInstances.Count;
         s_allInstances.Add(this);
     }
@@ -202,9 +214,16 @@ public class Heightmap : MonoBehaviour
 
     public bool IsDistantLod { get; set; }
 
+    // A flat square of m_width x m_scale on each side at the heightmap's height.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RebuildCollisionMesh()
     {
+        float half = m_width * m_scale / 2f;
+        Mesh mesh = new() { name = "terrain" };
+        mesh.vertices = new[] { new Vector3(-half, 0f, -half), new Vector3(half, 0f, -half), new Vector3(-half, 0f, half), new Vector3(half, 0f, half) };
+        mesh.SetIndices(new[] { 0, 2, 1, 1, 2, 3 }, MeshTopology.Triangles, 0);
+        mesh.RecalculateBounds();
+        m_collider.sharedMesh = mesh;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,0 +1,8 @@
+namespace HighSeatPlus.Example;
+
+public static class CrowdJob
+{
+    public static void Run()
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace HighSeatPlus.Example;
+
+public static class DeltaJob
+{
+    public static void Run()
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace HighSeatPlus.Example;
+
+public static class MeshJob
+{
+    public static void Run()
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace HighSeatPlus.Example;
+
+public static class SupportJob
+{
+    public static void Run()
+    {
+    }
+}

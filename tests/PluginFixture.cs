@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using BepInEx.Bootstrap;
+using HighSeatPlus.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HighSeatPlus.Tests;
+
+// The plugin is loaded once for the whole run, as the host loads it; every test class joins this
+// collection.
+public sealed class PluginFixture
+{
+    public PluginFixture()
+    {
+        Host.Start();
+        ((BepInEx.Logging.ManualLogSource)HighSeatPlus.Log).LogEvent += (level, text) => { lock (Lines) Lines.Add(level + ": " + text); };
+    }
+
+    // Every line the plugin logged, as "Level: text".
+    public static readonly List<string> Lines = new();
+
+    public static int Warnings(string containing)
+    {
+        lock (Lines) return Lines.FindAll(line => line.StartsWith("Warning") && line.Contains(containing)).Count;
+    }
+}
+
+[CollectionDefinition("Plugin")]
+public sealed class PluginCollection : ICollectionFixture<PluginFixture>
+{
+}
