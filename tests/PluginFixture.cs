@@ -13,8 +13,10 @@ public sealed class PluginFixture
 {
     public PluginFixture()
     {
+        // A fresh config folder, so every run starts from the defaults.
+        BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "highseatplus-tests-" + System.Guid.NewGuid().ToString("N"));
         Host.Start();
-        ((BepInEx.Logging.ManualLogSource)HighSeatPlus.Log).LogEvent += (level, text) => { lock (Lines) Lines.Add(level + ": " + text); };
+        HighSeatPlus.Log.LogEvent += (level, text) => { lock (Lines) Lines.Add(level + ": " + text); };
     }
 
     // Every line the plugin logged, as "Level: text".

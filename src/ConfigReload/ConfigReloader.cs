@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 
@@ -13,26 +14,35 @@ namespace ConfigReload;
 internal static class ConfigReloader
 {
     /// <summary>
-    /// Kept here so the watchers live as long as the game.
+    /// A file is read this long after its last change event, so a file still being written is
+    /// not read half way.
     /// </summary>
-    private static readonly List<FileSystemWatcher> Watchers = new();
+    private const int QuietMilliseconds = 250;
+
+    /// <summary>
+    /// Kept here so the watchers and their timers live as long as the game.
+    /// </summary>
+    private static readonly List<IDisposable> Kept = new();
 
     public static void Setup(ConfigFile config, ManualLogSource logger, bool logReloads)
     {
         string path = config.ConfigFilePath;
+        Timer quiet = new(_ => Changed(config, logger, logReloads));
         FileSystemWatcher watcher = new(Path.GetDirectoryName(path), Path.GetFileName(path));
-        // An editor may write the file in place or write a copy and rename it over the file.
-        watcher.Changed += (_, _) => Changed(config, logger, logReloads);
-        watcher.Created += (_, _) => Changed(config, logger, logReloads);
-        watcher.Renamed += (_, _) => Changed(config, logger, logReloads);
+        // An editor may write the file in place or write a copy and rename it over the file. Each
+        // event starts the wait again.
+        watcher.Changed += (_, _) => quiet.Change(QuietMilliseconds, Timeout.Infinite);
+        watcher.Created += (_, _) => quiet.Change(QuietMilliseconds, Timeout.Infinite);
+        watcher.Renamed += (_, _) => quiet.Change(QuietMilliseconds, Timeout.Infinite);
         watcher.EnableRaisingEvents = true;
-        Watchers.Add(watcher);
+        Kept.Add(watcher);
+        Kept.Add(quiet);
     }
 
-    // Runs on the watcher's thread, so nothing may escape it.
+    // Runs on the timer's thread, so nothing may escape it.
     private static void Changed(ConfigFile config, ManualLogSource logger, bool logReloads)
     {
-        // One change often raises several events; the lock lets them run one at a time.
+        // The lock keeps two checks from running at once.
         lock (config)
         {
             try
