@@ -143,6 +143,14 @@ public class ZNet : MonoBehaviour
     {
         ZDOMan.instance?.AddPeer(peer);
     }
+
+    // The client's connect path: the other end of the connection is the server.
+    public ZNetPeer Connect(ZRpc rpc)
+    {
+        ZNetPeer peer = new() { m_rpc = rpc, m_server = true };
+        OnNewConnection(peer);
+        return peer;
+    }
 }
 
 public class ZDO
@@ -158,6 +166,13 @@ public class ZDO
     public long GetOwner() => m_owner;
     public Vector3 GetPosition() => m_position;
     public int GetPrefab() => m_prefab;
+
+    // The data starts with the prefab's hash; data too short to hold it throws.
+    public void Deserialize(byte[] data)
+    {
+        m_prefab = new ZPackage(data).ReadInt();
+        m_data = data;
+    }
 }
 
 public class ZDOMan
@@ -182,6 +197,30 @@ public class ZDOMan
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
     {
+        int destroyed = pkg.ReadInt();
+        for (int i = 0; i < destroyed; i++) HandleDestroyedZDO(pkg.ReadZDOID());
+        for (ZDOID id = pkg.ReadZDOID(); id != ZDOID.None; id = pkg.ReadZDOID())
+        {
+            ushort ownerRevision = pkg.ReadUShort();
+            uint dataRevision = pkg.ReadUInt();
+            long owner = pkg.ReadLong();
+            Vector3 position = pkg.ReadVector3();
+            int length = pkg.ReadInt();
+            byte[] data = pkg.ReadBytes(length);
+            if (data.Length != length) throw new EndOfStreamException("world data record cut short");
+            ZDO zdo = GetZDO(id);
+            if (zdo == null || dataRevision > zdo.DataRevision)
+            {
+                zdo ??= new ZDO { m_uid = id };
+                zdo.Deserialize(data);
+                zdo.DataRevision = dataRevision;
+                zdo.m_position = position;
+                m_objectsByID[id] = zdo;
+            }
+            else if (ownerRevision <= zdo.OwnerRevision) continue;
+            zdo.OwnerRevision = ownerRevision;
+            zdo.m_owner = owner;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
