@@ -111,7 +111,7 @@ namespace UnityEngine
             {
                 if (count == results.Length) break;
                 if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy
-                    || (layerMask & (1 << collider.gameObject.layer)) == 0)
+                    || (layerMask & (1 << collider.gameObject.layer)) == 0 || collider is MeshCollider { sharedMesh: null })
                     continue;
                 if (Overlaps(center, halfExtents, orientation, collider.bounds)) results[count++] = collider;
             }

@@ -54,6 +54,8 @@ public class WearNTear : MonoBehaviour
     }
 
     public static int s_rayMask;
+    private static readonly Collider[] s_tempColliders = new Collider[128];
+    private const float SupportLoss = 0.1f;
     public static readonly int s_AshlandsDamageShaderID = Shader.PropertyToID("_AshlandsDamage");
     private static readonly List<WearNTear> s_allInstances = new();
 
@@ -131,10 +133,39 @@ public class WearNTear : MonoBehaviour
         _ => 100f
     };
 
+    // The game's support check: every other supporting piece a box touches is listed with the
+    // support it has, and passes that on less a loss; terrain or a static collider of no piece gives
+    // full support.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSupport()
     {
         m_clearCachedSupport = false;
+        m_supportColliders.Clear();
+        m_supportPositions.Clear();
+        m_supportWearNTear.Clear();
+        m_supportValue.Clear();
+        bool grounded = false;
+        float best = 0f;
+        foreach (BoundData bound in m_bounds)
+        {
+            int count = Physics.OverlapBoxNonAlloc(bound.m_pos, bound.m_size, s_tempColliders, bound.m_rot, s_rayMask);
+            for (int i = 0; i < count; i++)
+            {
+                Collider collider = s_tempColliders[i];
+                if (collider.attachedRigidbody != null || collider.isTrigger) continue;
+                WearNTear other = collider.GetComponentInParent<WearNTear>();
+                if (other == null) grounded = true;
+                else if (other != this && other.m_supports && !m_supportColliders.Contains(collider))
+                {
+                    m_supportColliders.Add(collider);
+                    m_supportPositions.Add(collider.transform.position);
+                    m_supportWearNTear.Add(other);
+                    m_supportValue.Add(other.GetSupport());
+                    best = Mathf.Max(best, other.GetSupport() - GetMaxSupport() * SupportLoss);
+                }
+            }
+        }
+        m_support = grounded ? GetMaxSupport() : Mathf.Min(best, GetMaxSupport());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -226,10 +257,9 @@ public class Heightmap : MonoBehaviour
         m_collider.sharedMesh = mesh;
     }
 
+    // Drops the collision mesh, so the ground is gone until it is rebuilt.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Clear()
-    {
-    }
+    public void Clear() => m_collider.sharedMesh = null;
 }
 
 public class Destructible : MonoBehaviour
