@@ -27,6 +27,7 @@ public static class PlayerLoop
             if (Started.Add(behaviour)) Call(behaviour, "Start");
             if (behaviour != null && behaviour.isActiveAndEnabled) Call(behaviour, "Update");
         }
+        Animator.EvaluateAll(deltaTime);
     }
 
     // Runs frames for the given seconds of game time.

@@ -42,6 +42,14 @@ public class VisEquipment : MonoBehaviour
 {
     public bool m_isPlayer;
 
+    // Shows gear as the game does: the item goes under the joint (the player itself when none is
+    // given), then the LOD group is updated to take in the item's renderers.
+    public void AttachItem(GameObject item, Transform joint)
+    {
+        item.transform.SetParent(joint != null ? joint : transform, false);
+        UpdateLodgroup();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateLodgroup()
     {
