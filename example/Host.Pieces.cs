@@ -73,7 +73,7 @@ public static partial class Host
         collider.size = size;
         collider.center = new Vector3(0f, size.y / 2f, 0f);
         if (prefab == Pillar) AddLevels(root, size);
-        else AddModel(root, "model", size);
+        else AddLooks(root, size);
         if (prefab == DoorPiece)
         {
             Animator animator = root.AddComponent<Animator>();
@@ -81,6 +81,7 @@ public static partial class Host
         }
         WearNTear wear = root.AddComponent<WearNTear>();
         wear.m_materialType = prefab == Pillar ? WearNTear.MaterialType.Stone : WearNTear.MaterialType.Wood;
+        SetLooks(wear);
         return root;
     }
 

@@ -234,9 +234,26 @@ public class Heightmap : MonoBehaviour
 
 public class Destructible : MonoBehaviour
 {
+    // A loose copy of each active mesh renderer under the root (only the visible ones when
+    // visibleOnly), on the effect layer with a body and a box collider around its mesh.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CreateFragments(GameObject rootObject, bool visibleOnly = true)
     {
+        int layer = LayerMask.NameToLayer("effect");
+        foreach (MeshRenderer renderer in rootObject.GetComponentsInChildren<MeshRenderer>())
+        {
+            if (visibleOnly && !renderer.isVisible || !renderer.TryGetComponent(out MeshFilter filter) || filter.sharedMesh == null) continue;
+            GameObject fragment = new("fragment") { layer = layer };
+            Transform source = renderer.transform;
+            fragment.transform.SetPositionAndRotation(source.position, source.rotation);
+            fragment.transform.localScale = source.lossyScale;
+            fragment.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
+            fragment.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
+            fragment.AddComponent<Rigidbody>();
+            BoxCollider box = fragment.AddComponent<BoxCollider>();
+            box.center = filter.sharedMesh.bounds.center;
+            box.size = filter.sharedMesh.bounds.size;
+        }
     }
 }
 
