@@ -98,7 +98,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         // The file's lines that no bound entry has claimed yet; written back on every save.
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new();
@@ -166,7 +165,7 @@ namespace BepInEx.Configuration
 
         internal void OnSet()
         {
-            if (!_loading && SaveOnConfigSet) Save();
+            if (!_loading) Save();
         }
 
         private void Loading(Action load)

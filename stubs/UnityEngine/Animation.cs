@@ -35,7 +35,6 @@ namespace UnityEngine
 
         public int GetInteger(int id) => _integers.TryGetValue(id, out int value) ? value : 0;
         public void SetInteger(int id, int value) => _integers[id] = value;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
 
         public void Update(float deltaTime)
         {

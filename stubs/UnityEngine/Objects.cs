@@ -270,5 +270,4 @@ public static class Time
 {
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
-    public static int frameCount { get; internal set; }
 }

@@ -20,7 +20,6 @@ public static class PlayerLoop
     {
         Time.deltaTime = deltaTime;
         Time.time += deltaTime;
-        Time.frameCount++;
         foreach (MonoBehaviour behaviour in Live.ToArray())
         {
             if (behaviour == null || !behaviour.isActiveAndEnabled || !Awoken.Contains(behaviour)) continue;

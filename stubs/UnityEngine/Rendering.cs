@@ -24,7 +24,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] _vertices = Array.Empty<Vector3>();
-        private Vector3[] _normals = Array.Empty<Vector3>();
         private readonly List<(int[] Indices, MeshTopology Topology)> _subMeshes = new();
 
         public bool isReadable { get; private set; } = true;
@@ -41,12 +40,6 @@ namespace UnityEngine
                 _vertices = (Vector3[])value.Clone();
                 vertexCount = _vertices.Length;
             }
-        }
-
-        public Vector3[] normals
-        {
-            get => Readable() ? (Vector3[])_normals.Clone() : null;
-            set { Readable(); _normals = (Vector3[])value.Clone(); }
         }
 
         public int subMeshCount
@@ -73,7 +66,6 @@ namespace UnityEngine
         public bool HasVertexAttribute(VertexAttribute attribute) => attribute switch
         {
             VertexAttribute.Position => vertexCount > 0,
-            VertexAttribute.Normal => _normals.Length > 0,
             _ => false
         };
 
@@ -83,7 +75,6 @@ namespace UnityEngine
         {
             Readable();
             List<Vector3> vertices = new();
-            List<Vector3> normals = new();
             List<(int[] Indices, MeshTopology Topology)> parts = new();
             foreach (CombineInstance instance in combine)
             {
@@ -92,13 +83,11 @@ namespace UnityEngine
                 int offset = vertices.Count;
                 Matrix4x4 matrix = useMatrices ? instance.transform : Matrix4x4.identity;
                 foreach (Vector3 vertex in mesh._vertices) vertices.Add(matrix.MultiplyPoint3x4(vertex));
-                foreach (Vector3 normal in mesh._normals) normals.Add(matrix.MultiplyVector(normal));
                 int[] indices = mesh.GetIndices(instance.subMeshIndex);
                 for (int i = 0; i < indices.Length; i++) indices[i] += offset;
                 parts.Add((indices, mesh.GetTopology(instance.subMeshIndex)));
             }
             _vertices = vertices.ToArray();
-            _normals = normals.Count == _vertices.Length ? normals.ToArray() : Array.Empty<Vector3>();
             vertexCount = _vertices.Length;
             _subMeshes.Clear();
             if (mergeSubMeshes)
@@ -125,7 +114,6 @@ namespace UnityEngine
             if (!markNoLongerReadable) return;
             isReadable = false;
             _vertices = Array.Empty<Vector3>();
-            _normals = Array.Empty<Vector3>();
         }
 
         private bool Readable()

@@ -77,7 +77,6 @@ public class ZPackage
         m_writer.Write(v.z);
     }
 
-    public byte ReadByte() => m_reader.ReadByte();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public ushort ReadUShort() => m_reader.ReadUInt16();
