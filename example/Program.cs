@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
-using UnityEngine;
 
 namespace HighSeatPlus.Example;
 
@@ -16,7 +15,8 @@ public static class Program
         Console.WriteLine($"start: config file {Host.ConfigFile}");
         Console.WriteLine($"start: \"{Settings.CombineBuildingMeshes.Definition.Key}\" = {Settings.CombineBuildingMeshes.Value}, "
                           + $"\"{Settings.SimplerFarPlayers.Definition.Key}\" = {Settings.SimplerFarPlayers.Value}");
-        Console.WriteLine($"start: {Harmony.GetAllPatchedMethods().Count()} game methods patched by the plugin");
+        int patched = Harmony.GetAllPatchedMethods().Count(method => Harmony.GetPatchInfo(method).Owners.Contains(HighSeatPlus.PluginGuid));
+        Console.WriteLine($"start: {patched} game methods patched by the plugin");
         ConfigReload();
         DeltaJob.Run();
         SupportJob.Run();
