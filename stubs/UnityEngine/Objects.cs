@@ -30,8 +30,6 @@ public class Object
 
     private static bool Alive(Object obj) => obj is not null && !obj._destroyed;
 
-    public static implicit operator bool(Object obj) => Alive(obj);
-
     public static bool operator ==(Object a, Object b)
     {
         // A destroyed object equals null, as in Unity.
@@ -90,14 +88,6 @@ public sealed class GameObject : Object
     }
 
     public bool TryGetComponent<T>(out T component) where T : class => (component = GetComponent<T>()) != null;
-
-    public T[] GetComponents<T>() where T : class
-    {
-        List<T> found = new();
-        foreach (Component component in _components)
-            if (component is T t && component != null) found.Add(t);
-        return found.ToArray();
-    }
 
     public T GetComponentInParent<T>() where T : class
     {

@@ -78,7 +78,5 @@ public static class PlayerLoop
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine(message);
     public static void LogException(Exception exception) => Console.WriteLine(exception);
 }

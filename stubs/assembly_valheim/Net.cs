@@ -61,7 +61,6 @@ public class ZPackage
     public void Write(uint data) => m_writer.Write(data);
     public void Write(ushort data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
     public void Write(byte[] data) => m_writer.Write(data);
 
     public void Write(ZDOID id)
