@@ -196,9 +196,9 @@ internal static class SupportSkip
             SupportStats.Plain++;
             return Running;
         }
-        // Expiry is tested before Holds, so an expired record always goes through the game's
-        // check, and Release compares that result.
-        if (Time.time >= record.ExpiresAt)
+        // An expired record that still holds goes through the game's check, and Release compares
+        // that result; one that no longer holds saw its change, so it is no miss.
+        if (Time.time >= record.ExpiresAt && record.Holds(piece))
         {
             record.Valid = false;
             SupportStats.Rechecked++;

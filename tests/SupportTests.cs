@@ -129,6 +129,25 @@ public sealed class SupportTests
     }
 
     [Fact]
+    public void ChangeSeenWhenTheRecordExpiresIsNoMiss()
+    {
+        Heightmap ground = Host.MakeGround(Place(6));
+        WearNTear floor = Host.Place(Host.Floor, Place(6));
+        long missed = SupportStats.Missed, after = SupportStats.AfterChange;
+        try
+        {
+            Host.Run(2.5f);
+            // The ground is cleared, and the next check comes in a long frame past the record's 12 s.
+            ground.Clear();
+            PlayerLoop.Frame(13f);
+            Assert.Equal(0f, floor.m_support);
+            Assert.Equal(missed, SupportStats.Missed);
+            Assert.Equal(after + 1, SupportStats.AfterChange);
+        }
+        finally { Remove(ground.gameObject, new[] { floor }); }
+    }
+
+    [Fact]
     public void BoxWithTooManyCollidersIsNotRecorded()
     {
         Heightmap ground = Host.MakeGround(Place(4));
