@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MagicaCloth2;
 using UnityEngine;
 
 namespace HighSeatPlus.Crowd;
