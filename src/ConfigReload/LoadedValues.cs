@@ -11,7 +11,7 @@ internal static class LoadedValues
     /// This property is non-public. If it is missing or has another type, Matches always answers
     /// false.
     /// </summary>
-    private static readonly PropertyInfo orphans = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.NonPublic);
+    private static readonly PropertyInfo Orphans = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.NonPublic);
 
     public static bool Matches(ConfigFile config, string content)
     {
@@ -38,7 +38,7 @@ internal static class LoadedValues
     // such line would read as an edit.
     private static Dictionary<ConfigDefinition, string> Loaded(ConfigFile config)
     {
-        if (orphans?.GetValue(config) is not Dictionary<ConfigDefinition, string> extra)
+        if (Orphans?.GetValue(config) is not Dictionary<ConfigDefinition, string> extra)
         {
             return null;
         }
