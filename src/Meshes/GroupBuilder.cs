@@ -109,14 +109,14 @@ internal static class GroupBuilder
         for (var i = 0; i < Included.Count; i++)
         {
             var member = Included[i];
-            for (var p = 0; p < member.Parts.Count; p++) { var part = member.Parts[p]; vertices += AddPart(member, part, toCell, levels); }
+            for (var p = 0; p < member.Parts.Count; p++) vertices += AddPart(member, member.Parts[p], toCell, levels);
         }
         return vertices;
     }
 
     private static int AddPart(PieceEntry member, Part part, Matrix4x4 toCell, int levels)
     {
-        var forDraw = RenderRules.Info(part.Mesh);
+        var info = RenderRules.Info(part.Mesh);
         var transform = toCell * part.Matrix;
         var vertices = 0;
         for (var level = 0; level < levels; level++)
@@ -125,11 +125,11 @@ internal static class GroupBuilder
             // submesh.
             for (var slot = 0; (part.Levels & (1 << level)) != 0 && slot < part.MaterialCount; slot++)
             {
-                var bucket = BucketFor(level, member.Materials[part.MaterialStart + slot], forDraw.Attributes, part.Look);
+                var bucket = BucketFor(level, member.Materials[part.MaterialStart + slot], info.Attributes, part.Look);
                 bucket.Parts.Add(new CombineInstance { mesh = part.Mesh, subMeshIndex = slot, transform = transform });
                 // Counted once per slot and per level.
-                bucket.Vertices += forDraw.Vertices;
-                vertices += forDraw.Vertices;
+                bucket.Vertices += info.Vertices;
+                vertices += info.Vertices;
             }
         }
         return vertices;
