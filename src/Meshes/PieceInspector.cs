@@ -186,10 +186,9 @@ internal static class PieceInspector
             entry.LodPoint = midpoint;
         }
         // Cells are 16 m. Example: x = -0.5 floors to cell -1, while x = 0.5 goes to cell 0.
-        const float cell = 16f;
-        int x = Mathf.FloorToInt(midpoint.x / cell);
-        int y = Mathf.FloorToInt(midpoint.y / cell);
-        int z = Mathf.FloorToInt(midpoint.z / cell);
+        int x = Mathf.FloorToInt(midpoint.x / CellGroups.CellSize);
+        int y = Mathf.FloorToInt(midpoint.y / CellGroups.CellSize);
+        int z = Mathf.FloorToInt(midpoint.z / CellGroups.CellSize);
         entry.Key = new GroupKey(x, y, z, entry.Key.Lod);
         // Recorded now, so a later state change can be detected by comparison.
         entry.StateBits = PieceRules.StateBits(piece);
