@@ -256,7 +256,7 @@ internal static class SupportSkip
     {
         // Multiplies the id by an odd constant, wrapping on overflow. The unsigned shift keeps the
         // top 16 bits, 0 to 65535.
-        var spread = (uint)((piece.GetInstanceID() * unchecked((int)0x9E3779B1)) >>> 16);
+        var spread = (piece.GetInstanceID() * unchecked((int)0x9E3779B1)) >>> 16;
         // For example, a spread of 0 gives 8 s, 32768 gives about 10 s, and 65535 gives 12 s.
         return SafetySeconds * (0.8f + 0.4f * (spread & 0xFFFF) / 0xFFFF);
     }
